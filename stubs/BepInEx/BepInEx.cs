@@ -1,0 +1,124 @@
+// Stand-in for BepInEx, the plugin loader that hosts the plugin (plugin attributes, BaseUnityPlugin and
+// its configuration file, kept in memory); not part of the plugin.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        public string DependencyGUID { get; }
+        public BepInDependency(string dependencyGuid) { DependencyGUID = dependencyGuid; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        public ConfigFile Config { get; } = new ConfigFile();
+        public BepInPlugin Info => GetType().GetCustomAttribute<BepInPlugin>();
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public sealed class ConfigDefinition
+    {
+        public string Section { get; }
+        public string Key { get; }
+        public ConfigDefinition(string section, string key) { Section = section; Key = key; }
+        public override string ToString() => Section + "." + Key;
+    }
+
+    public class ConfigDescription
+    {
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+        public object[] Tags { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+        }
+    }
+
+    public abstract class AcceptableValueBase
+    {
+        public abstract object Clamp(object value);
+    }
+
+    public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public T MinValue { get; }
+        public T MaxValue { get; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        public override object Clamp(object value) =>
+            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        public ConfigDefinition Definition { get; }
+        public ConfigDescription Description { get; }
+        public object DefaultValue { get; }
+        public abstract object BoxedValue { get; set; }
+        protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription description, object defaultValue)
+        {
+            Definition = definition; Description = description ?? new ConfigDescription(""); DefaultValue = defaultValue;
+        }
+    }
+
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T value;
+        public event EventHandler SettingChanged;
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(definition, description, defaultValue) { value = Clamp(defaultValue); }
+
+        // Values outside the description's acceptable range are clamped, as BepInEx does.
+        public T Value
+        {
+            get => value;
+            set
+            {
+                T next = Clamp(value);
+                if (Equals(next, this.value)) return;
+                this.value = next;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        private T Clamp(T raw) => Description.AcceptableValues is { } range ? (T)range.Clamp(raw) : raw;
+    }
+
+    public sealed class ConfigFile
+    {
+        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
+        private readonly Dictionary<string, ConfigDefinition> keys = new();
+
+        public IEnumerable<ConfigEntryBase> Entries => entries.Values;
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        {
+            string id = section + "\n" + key;
+            if (keys.TryGetValue(id, out ConfigDefinition known)) return (ConfigEntry<T>)entries[known];
+            ConfigDefinition definition = keys[id] = new ConfigDefinition(section, key);
+            ConfigEntry<T> entry = new(definition, defaultValue, configDescription);
+            entries[definition] = entry;
+            return entry;
+        }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            Bind(section, key, defaultValue, new ConfigDescription(description));
+    }
+}
