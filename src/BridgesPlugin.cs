@@ -85,7 +85,7 @@ namespace DynamicBridges
         private void OnDestroy()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterPieces;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             EditorBranding.Release();
         }
 

@@ -67,8 +67,8 @@ public class Object
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-    public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-    public static void LogException(Exception error) => Console.Error.WriteLine(error);
+    public static void Log(object message) => System.Console.WriteLine(message);
+    public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
+    public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
+    public static void LogException(Exception error) => System.Console.Error.WriteLine(error);
 }

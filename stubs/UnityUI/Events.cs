@@ -1,0 +1,21 @@
+// Stand-in for Unity's UnityEngine.Events (UnityEvent and its listeners) (the host engine); not part of the plugin.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events;
+
+public delegate void UnityAction();
+public delegate void UnityAction<T0>(T0 arg0);
+
+public class UnityEvent
+{
+    private readonly List<UnityAction> listeners = new();
+    public void AddListener(UnityAction call) => listeners.Add(call);
+    public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
+}
+
+public class UnityEvent<T0>
+{
+    private readonly List<UnityAction<T0>> listeners = new();
+    public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+    public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0); }
+}
