@@ -229,6 +229,7 @@ namespace DynamicBridges
             nview.Register<ZPackage>(Rpc, Command);
             deck = new GameObject("DB_Deck").transform;
             deck.SetParent(transform, false);
+            Layout(Config);
             Loaded.Add(this);
         }
 
@@ -243,16 +244,7 @@ namespace DynamicBridges
         {
             if (!Valid) return;
             BridgeConfig c = Config;
-            string structure = c.StructureSignature + "|" + c.HingeHeight;
-            if (structure != structureSignature) Rebuild(c, structure);
-            string deckPose = Zdo.GetVec3(KBase, Zdo.GetPosition()) + "|" + Zdo.GetFloat(KYaw0) + "|" + PositionOffset + "|" + YawOffset;
-            if (deckPose != deckSignature)
-            {
-                deckSignature = deckPose;
-                deck.SetPositionAndRotation(Zdo.GetVec3(KBase, Zdo.GetPosition()) + Quaternion.Euler(0f, Zdo.GetFloat(KYaw0), 0f) * PositionOffset,
-                    Quaternion.Euler(0f, Zdo.GetFloat(KYaw0) + YawOffset, 0f));
-                appliedProgress = float.NaN;
-            }
+            Layout(c);
             bool building = BuildMode;
             // Finishing build mode shows every link again.
             if (wasBuilding && !building) ShowAllLinks();
@@ -275,6 +267,20 @@ namespace DynamicBridges
             double arrived = Zdo.GetLong(KStart) / 1000.0 + Mathf.Abs(Target - Zdo.GetFloat(KFrom)) * BridgeGeometry.Duration(c);
             if (nview.IsOwner() && !moving && Target >= 1f && c.AutoClose > 0f && !Zdo.GetBool(KHold) && Core.Now >= arrived + c.AutoClose)
                 StartMove(0f, false);
+        }
+
+        // The links for the current structure, and the deck where the saved base and offsets put it.
+        private void Layout(BridgeConfig c)
+        {
+            string structure = c.StructureSignature + "|" + c.HingeHeight;
+            if (structure != structureSignature) Rebuild(c, structure);
+            Vector3 origin = Zdo.GetVec3(KBase, Zdo.GetPosition());
+            float yaw = Zdo.GetFloat(KYaw0);
+            string deckPose = origin + "|" + yaw + "|" + PositionOffset + "|" + YawOffset;
+            if (deckPose == deckSignature) return;
+            deckSignature = deckPose;
+            deck.SetPositionAndRotation(origin + Quaternion.Euler(0f, yaw, 0f) * PositionOffset, Quaternion.Euler(0f, yaw + YawOffset, 0f));
+            appliedProgress = float.NaN;
         }
 
         // Beyond the full-rate distance a moving bridge is posed four times a second.

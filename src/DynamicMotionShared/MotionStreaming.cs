@@ -14,6 +14,7 @@ namespace DynamicMotionShared
         private static string memberKeyField = "", rootKeyField = "";
         private static readonly Dictionary<string, List<ZDO>> assemblies = new Dictionary<string, List<ZDO>>();
         private static float nextIndex;
+        private static int indexedCount = -1;
 
         internal static void Install(Harmony harmony, string rootPrefabName, string memberKey, string rootKey)
         {
@@ -28,14 +29,15 @@ namespace DynamicMotionShared
         private static string KeyOf(ZDO zdo) =>
             zdo.GetPrefab() == rootPrefab ? zdo.GetString(rootKeyField) : zdo.GetString(memberKeyField);
 
-        // The saved objects of every assembly, by key; rebuilt once a second since the scan is large.
+        // The saved objects of every assembly, by key. The scan is large, so it is redone only when
+        // objects were added or removed, and otherwise once a second.
         private static void Index()
         {
-            if (Time.unscaledTime < nextIndex && assemblies.Count > 0) return;
-            nextIndex = Time.unscaledTime + 1f;
-            assemblies.Clear();
             Dictionary<ZDOID, ZDO> saved = SavedMotionWorld.ObjectsById;
-            if (saved == null) return;
+            if (saved == null || saved.Count == indexedCount && Time.unscaledTime < nextIndex) return;
+            nextIndex = Time.unscaledTime + 1f;
+            indexedCount = saved.Count;
+            assemblies.Clear();
             foreach (ZDO zdo in saved.Values)
             {
                 string key = zdo != null && zdo.IsValid() ? KeyOf(zdo) : "";
