@@ -115,4 +115,21 @@ public class CommandTests : BridgeWorld
         body.ReadString();
         Assert.True(body.ReadBool());
     }
+
+    [Fact]
+    public void WardAccessLetsOnlyPlayersPermittedOnTheWardOperateIt()
+    {
+        PrivateArea ward = Host.Place("guard_stone", new Vector3(4f, 0f, 0f), Quaternion.identity).GetComponent<PrivateArea>();
+        ward.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 999L);
+        Saved.Set(ZDOVars.s_creator, 999L);
+        Saved.Set("dpb_access", 1);
+        Assert.False(bridge.LocalCanOperate(out string reason));
+        Assert.Equal("You need access to a ward covering this bridge to use it.", reason);
+        Assert.Equal(reason, Refusal("open"));
+
+        ward.m_permitted.Add(player.GetPlayerID());
+        Assert.True(bridge.LocalCanOperate(out _));
+        Command(bridge, "open");
+        Assert.Equal(1f, bridge.Target);
+    }
 }

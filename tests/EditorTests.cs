@@ -30,6 +30,7 @@ public class EditorTests : BridgeWorld
         OpenEditor(bridge.transform.Find("DB_Visual/new").gameObject);
         Assert.True(BridgeEditor.IsOpen && GUIManager.InputBlocked && Cursor.visible);
         Assert.Equal(7, Panel.transform.Find("DynamicBridgesTabs").childCount);
+        foreach (string tab in new[] { "SHAPE", "MOTION", "COLLISION", "BRIDGES", "SETTINGS", "HELP", "BRIDGE" }) Click(tab);
         Host.Press(KeyCode.Escape);
         Assert.False(BridgeEditor.IsOpen || GUIManager.InputBlocked || Cursor.visible);
 

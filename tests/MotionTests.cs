@@ -100,4 +100,18 @@ public class MotionTests : BridgeWorld
         Run(BridgeGeometry.Duration(bridge.Config) + 0.2f);
         Assert.Equal(Site.y + lift.Clamped().LiftHeight, player.transform.position.y, 3);
     }
+
+    [Fact]
+    public void BeyondTheFullRateDistanceAMovingBridgeIsPosedFourTimesASecond()
+    {
+        ZNetScene.ActiveRange = 400f;
+        BridgeFrame bridge = PlaceFrame(Site);
+        player.transform.position = Site + new Vector3(0f, 0f, -200f);
+        Command(bridge, "open");
+        Quaternion posed = bridge.Segment(0).rotation;
+        Host.Step(5);
+        Assert.Equal(posed, bridge.Segment(0).rotation);
+        Host.Step(10);
+        Assert.NotEqual(posed, bridge.Segment(0).rotation);
+    }
 }
