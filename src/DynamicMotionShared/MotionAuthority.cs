@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -19,6 +20,7 @@ namespace DynamicMotionShared
         }
 
         private static readonly Dictionary<string, Route> routes = new Dictionary<string, Route>();
+        private static readonly MethodInfo serverPeer = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
         private static string requestRpc = "", refusalRpc = "";
         private ZRoutedRpc registered;
 
@@ -28,8 +30,8 @@ namespace DynamicMotionShared
         /// </summary>
         internal static event Action<ZDOID, string> Refused;
 
-        internal static long ServerId => ZRoutedRpc.instance == null ? 0L
-            : (long)AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID").Invoke(ZRoutedRpc.instance, null);
+        internal static long ServerId => ZRoutedRpc.instance == null || serverPeer == null ? 0L
+            : (long)serverPeer.Invoke(ZRoutedRpc.instance, null);
 
         internal static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         internal static bool Finite(Vector3 value) => Finite(value.x) && Finite(value.y) && Finite(value.z);

@@ -2,7 +2,6 @@
 // its configuration file, kept in memory); not part of the plugin.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -27,7 +26,6 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         public ConfigFile Config { get; } = new ConfigFile();
-        public BepInPlugin Info => GetType().GetCustomAttribute<BepInPlugin>();
     }
 }
 
@@ -38,7 +36,6 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
@@ -71,7 +68,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
         protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription description, object defaultValue)
         {
             Definition = definition; Description = description ?? new ConfigDescription(""); DefaultValue = defaultValue;
@@ -97,7 +93,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
         private T Clamp(T raw) => Description.AcceptableValues is { } range ? (T)range.Clamp(raw) : raw;
     }
 
@@ -117,8 +112,5 @@ namespace BepInEx.Configuration
             entries[definition] = entry;
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(section, key, defaultValue, new ConfigDescription(description));
     }
 }

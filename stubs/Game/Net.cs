@@ -48,13 +48,11 @@ public class ZPackage
     public ZPackage(byte[] data) : this() { writer.Write(data); stream.Position = 0; }
 
     public void Write(int data) => writer.Write(data);
-    public void Write(uint data) => writer.Write(data);
     public void Write(long data) => writer.Write(data);
     public void Write(float data) => writer.Write(data);
     public void Write(bool data) => writer.Write(data);
     public void Write(string data) => writer.Write(data);
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
-    public void Write(Quaternion q) { writer.Write(q.x); writer.Write(q.y); writer.Write(q.z); writer.Write(q.w); }
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
     public void Write(byte[] array) { writer.Write(array.Length); writer.Write(array); }
     public void Write(ZPackage package) => Write(package.GetArray());
@@ -66,7 +64,6 @@ public class ZPackage
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
     public byte[] ReadByteArray()
     {
@@ -103,7 +100,6 @@ public class ZDO
     public void SetRotation(Quaternion rot) => rotation = rot;
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
-    public bool HasOwner() => owner != 0L;
     public bool IsOwner() => ZDOMan.instance != null && owner == ZDOMan.instance.GetMyID();
 
     public void Set(int hash, int value) => values[hash] = value;
@@ -137,7 +133,6 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
 }
 
 public static class ZDOVars
@@ -178,7 +173,6 @@ public class ZDOMan
 
 public class ZNetPeer
 {
-    public long m_uid;
     public ZDOID m_characterID;
 }
 
@@ -191,7 +185,6 @@ public class ZNet : MonoBehaviour
     private void Update() => m_netTime += Time.deltaTime;
 
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
     public long GetUID() => ZDOMan.instance.GetMyID();
     public ZNetPeer GetPeer(long uid) => null;
@@ -211,8 +204,6 @@ public class ZRoutedRpc
 
     private long GetServerPeerID() => ZDOMan.instance.GetMyID();
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
@@ -273,20 +264,13 @@ public class ZNetView : MonoBehaviour
     internal void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.instance.GetMyID()); }
     public string GetPrefabName() => gameObject.name.Replace("(Clone)", "");
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(long sender, string method, object[] args)
@@ -315,11 +299,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view : null;
-    public GameObject FindInstance(ZDOID id)
-    {
-        ZNetView view = FindInstance(ZDOMan.instance?.GetZDO(id));
-        return view ? view.gameObject : null;
-    }
 
     public void Destroy(GameObject go)
     {

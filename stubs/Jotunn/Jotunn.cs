@@ -35,7 +35,6 @@ namespace Jotunn
             System.Console.WriteLine(line);
         }
 
-        public static void LogDebug(object data) => Log("Debug", data);
         public static void LogInfo(object data) => Log("Info", data);
         public static void LogWarning(object data) => Log("Warning", data);
         public static void LogError(object data) => Log("Error", data);

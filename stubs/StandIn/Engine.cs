@@ -50,7 +50,6 @@ public static class Engine
     // A key pressed now reads as down during the next frame and held until released.
     public static void Press(KeyCode key) { Input.pressed.Add(key); Input.held.Add(key); }
     public static void Release(KeyCode key) => Input.held.Remove(key);
-    public static void Mouse(int button, bool down) => Input.mouse[button] = down;
 
     internal static void Send(MonoBehaviour target, string message)
     {

@@ -1,9 +1,8 @@
 // Stand-in for Unity's UnityEngine.Bounds (the host engine); not part of the plugin.
-using System;
 
 namespace UnityEngine;
 
-public struct Bounds : IEquatable<Bounds>
+public struct Bounds
 {
     private Vector3 m_Center;
     private Vector3 m_Extents;
@@ -40,16 +39,6 @@ public struct Bounds : IEquatable<Bounds>
         m_Extents += new Vector3(amount, amount, amount);
     }
 
-    public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-
-    public bool Contains(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return point.x >= lo.x && point.x <= hi.x
-            && point.y >= lo.y && point.y <= hi.y
-            && point.z >= lo.z && point.z <= hi.z;
-    }
-
     public bool Intersects(Bounds bounds)
     {
         Vector3 lo = min, hi = max, blo = bounds.min, bhi = bounds.max;
@@ -57,24 +46,4 @@ public struct Bounds : IEquatable<Bounds>
             && lo.y <= bhi.y && hi.y >= blo.y
             && lo.z <= bhi.z && hi.z >= blo.z;
     }
-
-    public Vector3 ClosestPoint(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return new Vector3(
-            Math.Clamp(point.x, lo.x, Math.Max(lo.x, hi.x)),
-            Math.Clamp(point.y, lo.y, Math.Max(lo.y, hi.y)),
-            Math.Clamp(point.z, lo.z, Math.Max(lo.z, hi.z)));
-    }
-
-    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-
-    public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
-    public override bool Equals(object obj) => obj is Bounds other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
-
-    public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }

@@ -1,10 +1,9 @@
 // Stand-in for Unity's UnityEngine.Color (the host engine); not part of the plugin.
-using System;
 using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float r;
     public float g;
@@ -17,37 +16,6 @@ public struct Color : IEquatable<Color>
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
-
-    public static Color Lerp(Color a, Color b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-    }
-
-    public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-
-    public static bool operator ==(Color x, Color y)
-    {
-        float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
-        return dr * dr + dg * dg + db * db + da * da < 1e-10f;
-    }
-
-    public static bool operator !=(Color x, Color y) => !(x == y);
-
-    public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-    public override bool Equals(object obj) => obj is Color other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 
     public override string ToString() =>
         string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);

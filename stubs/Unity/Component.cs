@@ -1,5 +1,4 @@
 // Stand-in for Unity's UnityEngine.Component, Behaviour and MonoBehaviour (the host engine); not part of the plugin.
-using System;
 
 namespace UnityEngine;
 
@@ -8,12 +7,8 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; } }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string value) => gameObject.CompareTag(value);
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
@@ -23,7 +18,6 @@ public class Behaviour : Component
 {
     [SerializeField] private bool m_Enabled = true;
     public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 
 // Awake, Start, Update, LateUpdate and OnDestroy are found by name and called by the frame loop (StandIn.Engine).

@@ -16,11 +16,9 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
     public Transform transform => (Transform)components[0];
-    public GameObject gameObject => this;
     public bool activeSelf => active;
     public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Array.Empty<Type>()) { }
     public GameObject(string name, params Type[] types)
     {
@@ -72,7 +70,6 @@ public sealed class GameObject : Object
 
     public Component GetComponent(Type type) => Alive.FirstOrDefault(type.IsInstanceOfType);
     public T GetComponent<T>() => Alive.OfType<T>().FirstOrDefault();
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component is Object o ? o : component != null; }
     public T[] GetComponents<T>() => Alive.OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -106,7 +103,4 @@ public sealed class GameObject : Object
         go.AddComponent<BoxCollider>().size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : Vector3.one;
         return go;
     }
-
-    public static GameObject Find(string name) =>
-        Engine.Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 }

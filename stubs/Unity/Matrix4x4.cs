@@ -12,8 +12,6 @@ public struct Matrix4x4
 
     public static Matrix4x4 zero => new Matrix4x4();
 
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
     public float this[int row, int column]
     {
         get => ((uint)row > 3 || (uint)column > 3 ? -1 : row * 4 + column) switch
@@ -49,15 +47,6 @@ public struct Matrix4x4
         };
     }
 
-    public static Matrix4x4 Translate(Vector3 v)
-    {
-        Matrix4x4 m = identity;
-        m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
-        return m;
-    }
-
-    public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
-
     public static Matrix4x4 Rotate(Quaternion q)
     {
         float x = q.x, y = q.y, z = q.z, w = q.w;
@@ -79,31 +68,10 @@ public struct Matrix4x4
         return r;
     }
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-        float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-        float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-        float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-        return new Vector3(x * w, y * w, z * w);
-    }
-
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
-
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-    public Vector3 lossyScale => new Vector3(
-        new Vector3(m00, m10, m20).magnitude,
-        new Vector3(m01, m11, m21).magnitude,
-        new Vector3(m02, m12, m22).magnitude);
 
     public Quaternion rotation => Quaternion.FromBasis(
         new Vector3(m00, m10, m20).normalized,

@@ -1,9 +1,6 @@
 // Stand-in for Unity's UnityEngine.Object and its small attributes (the host engine); not part of the plugin.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using StandIn;
 
 namespace UnityEngine;
@@ -51,24 +48,16 @@ public class Object
     public static void Destroy(Object o) { if (o) Engine.QueueDestroy(o); }
     public static void DestroyImmediate(Object o) { if (o) Engine.DestroyNow(o); }
 
-    public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Clone(original, parent, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Engine.Clone(original, null, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        Engine.Clone(original, parent, position, rotation);
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object =>
         Engine.Live.OfType<T>().Where(o => o is not Component c || c.gameObject.activeInHierarchy).ToArray();
-
-    internal virtual void OnDestroyed() { }
 }
 
 public static class Debug
 {
-    public static void Log(object message) => System.Console.WriteLine(message);
-    public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-    public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
     public static void LogException(Exception error) => System.Console.Error.WriteLine(error);
 }

@@ -53,8 +53,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
     }
 
-    public void Normalize() => this = normalized;
-
     public Vector3 eulerAngles
     {
         get
@@ -85,32 +83,6 @@ public struct Quaternion : IEquatable<Quaternion>
         if (deg < 0) deg += 360.0;
         float f = (float)deg;
         return f >= 360f ? 0f : f;
-    }
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
-    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
-    {
-        Vector3 f = forward.normalized;
-        if (f.sqrMagnitude < 1e-10f) return identity;
-        Vector3 r = Vector3.Cross(upwards, f);
-        if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
-        r = r.normalized;
-        Vector3 u = Vector3.Cross(f, r);
-        return FromBasis(r, u, f);
-    }
-
-    private static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        float d = Vector3.Dot(from, to);
-        if (d < -0.999999f)
-        {
-            Vector3 axis = Vector3.Cross(Vector3.right, from);
-            if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, from);
-            return AngleAxis(180f, axis);
-        }
-        Vector3 c = Vector3.Cross(from, to);
-        return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
     }
 
     // Builds a rotation whose local x, y, z axes map to the given orthonormal columns.
@@ -144,32 +116,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return new Quaternion((float)qx, (float)qy, (float)qz, (float)qw).normalized;
     }
 
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Math.Clamp(t, 0f, 1f);
-        a = a.normalized;
-        b = b.normalized;
-        double dot = Dot(a, b);
-        if (dot < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
-        if (dot > 0.9995) return Lerp(a, b, t);
-        double theta = Math.Acos(Math.Min(dot, 1.0));
-        double sin = Math.Sin(theta);
-        double wa = Math.Sin((1 - t) * theta) / sin;
-        double wb = Math.Sin(t * theta) / sin;
-        return new Quaternion(
-            (float)(a.x * wa + b.x * wb), (float)(a.y * wa + b.y * wb),
-            (float)(a.z * wa + b.z * wb), (float)(a.w * wa + b.w * wb)).normalized;
-    }
-
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Math.Clamp(t, 0f, 1f);
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return new Quaternion(
-            a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t,
-            a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-    }
-
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
@@ -187,9 +133,6 @@ public struct Quaternion : IEquatable<Quaternion>
             v.y + q.w * ty + (q.z * tx - q.x * tz),
             v.z + q.w * tz + (q.x * ty - q.y * tx));
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public bool Equals(Quaternion other) =>
         x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);

@@ -1,7 +1,6 @@
 // Stand-in for Unity's rendering types (Renderer, Mesh, Material, Shader, textures, fonts) (the host engine); not part of the plugin.
 // Nothing is drawn: renderers keep the state the plugin sets and report bounds from their mesh.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -28,7 +27,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         protected virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
@@ -65,7 +63,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -125,14 +122,11 @@ namespace UnityEngine
         public bool HasProperty(string property) => HasProperty(Shader.PropertyToID(property));
         public void SetFloat(int id, float value) => values[id] = value;
         public void SetFloat(string property, float value) => SetFloat(Shader.PropertyToID(property), value);
-        public float GetFloat(int id) => values.TryGetValue(id, out object v) && v is float f ? f : 0f;
-        public float GetFloat(string property) => GetFloat(Shader.PropertyToID(property));
         public void SetColor(int id, Color value) => values[id] = value;
         public void SetColor(string property, Color value) => SetColor(Shader.PropertyToID(property), value);
         public Color GetColor(string property) => values.TryGetValue(Shader.PropertyToID(property), out object v) && v is Color c ? c : Color.white;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object

@@ -35,7 +35,6 @@ public static class Input
 {
     internal static readonly HashSet<KeyCode> held = new(), pressed = new();
     internal static readonly bool[] mouse = new bool[3];
-    public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
     public static bool GetMouseButton(int button) => button >= 0 && button < mouse.Length && mouse[button];
 }

@@ -26,12 +26,9 @@ public class Transform : Component, IEnumerable
     }
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
-    public Transform root => parentTransform is null ? this : parentTransform.root;
     public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-    public void SetParent(Transform newParent) => SetParent(newParent, true);
     public void SetParent(Transform newParent, bool worldPositionStays)
     {
         if (newParent is not null && !newParent) newParent = null;
@@ -54,7 +51,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Matrix4x4 localToWorldMatrix
     {
@@ -79,16 +75,10 @@ public class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => parentTransform is null ? m_LocalScale : Vector3.Scale(parentTransform.lossyScale, m_LocalScale);
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
     public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-    public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
     public Transform Find(string path)
     {
@@ -107,7 +97,6 @@ public class Transform : Component, IEnumerable
         return false;
     }
 
-    public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
     public void SetSiblingIndex(int index)
     {
         if (parentTransform is null) return;
@@ -115,5 +104,4 @@ public class Transform : Component, IEnumerable
         parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
     }
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
 }

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float x;
     public float y;
@@ -13,8 +13,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 right => new Vector2(1f, 0f);
 
     public float this[int index]
     {
@@ -43,33 +41,14 @@ public struct Vector2 : IEquatable<Vector2>
     }
 
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    }
-
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
     public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
     public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-    public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-    public override bool Equals(object obj) => obj is Vector2 other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(x, y);
 
     public override string ToString() =>
         string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
