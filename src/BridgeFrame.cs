@@ -770,7 +770,7 @@ namespace DynamicBridges
                     Zdo.Set(KYawOffset, body.ReadSingle());
                     break;
                 case "measure": Measure(); break;
-                case "removeempty": ZNetScene.instance.Destroy(gameObject); break;
+                case "removeempty": GetComponent<WearNTear>().Remove(); break;
             }
         }
 
