@@ -229,8 +229,9 @@ namespace DynamicBridges
             nview.Register<ZPackage>(Rpc, Command);
             deck = new GameObject("DB_Deck").transform;
             deck.SetParent(transform, false);
-            Layout(Config);
             Loaded.Add(this);
+            // Laid out and shown at once, so pieces loading in the same frame attach to real links.
+            Update();
         }
 
         private void OnDestroy()
