@@ -61,7 +61,7 @@ namespace DynamicBridges
         private BridgeConfig config;
         private float appliedProgress = float.NaN;
         private float nextSlowPose;
-        private bool travelling, wasBuilding;
+        private bool wasBuilding;
 
         private ZDO Zdo => nview.GetZDO();
         internal bool Valid => nview && nview.IsValid() && nview.GetZDO() != null;
@@ -253,8 +253,8 @@ namespace DynamicBridges
             string view = building + "|" + string.Join(",", hiddenLinks.OrderBy(i => i));
             if (view != viewSignature) ApplyView(view, building);
             bool moving = Moving;
-            travelling = moving;
-            if (CollisionText() != collisionSignature) BuildCollision(c);
+            string collision = CollisionText(moving);
+            if (collision != collisionSignature) BuildCollision(c, moving, collision);
             float progress = Progress;
             if (configText != posedConfig) appliedProgress = float.NaN;
             if (progress != appliedProgress && (!moving || FullRate() || Time.time >= nextSlowPose))
@@ -548,9 +548,9 @@ namespace DynamicBridges
 
         private SurfaceProfile Measured(int link) => SurfaceProfile.Read(Zdo.GetString(KSurface + link), Geometry(link));
 
-        private string CollisionText()
+        private string CollisionText(bool moving)
         {
-            string text = Config.CollisionSignature + "|" + ShowCollision + "|" + travelling + "|" + BridgeLimits.GhostWhileMoving;
+            string text = Config.CollisionSignature + "|" + ShowCollision + "|" + moving + "|" + BridgeLimits.GhostWhileMoving;
             for (int i = 0; i < segments.Count; i++) text += "|" + Zdo.GetString(KSurface + i).Length;
             return text;
         }
@@ -582,12 +582,12 @@ namespace DynamicBridges
         }
 
         // Makes each link's boxes: solid only during a trip with simplified collision, drawn when shown.
-        private void BuildCollision(BridgeConfig c)
+        private void BuildCollision(BridgeConfig c, bool moving, string signature)
         {
-            collisionSignature = CollisionText();
+            collisionSignature = signature;
             foreach (Collider box in collisionBoxes) if (box) Object.DestroyImmediate(box.gameObject);
             collisionBoxes.Clear();
-            bool ghost = travelling && BridgeLimits.GhostWhileMoving;
+            bool ghost = moving && BridgeLimits.GhostWhileMoving;
             for (int i = 0; i < segments.Count; i++)
             {
                 List<SurfaceBox> boxes = BoxesFor(c, i);
