@@ -15,7 +15,6 @@ namespace DynamicBridges
     /// </summary>
     public sealed class BridgeFrame : MonoBehaviour, Hoverable
     {
-        internal const string PrefabName = "DB_BridgeFrame";
         private const string Rpc = "DPB_Cmd";
         private const string KKey = "dpb_key", KConfig = "dpb_cfg", KName = "dpb_name", KBuild = "dpb_build",
             KLocked = "dpb_locked", KRemoving = "dpb_removing", KBase = "dpb_base", KYaw0 = "dpb_yaw0",

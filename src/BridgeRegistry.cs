@@ -404,8 +404,6 @@ internal sealed class BridgeRegistry : MonoBehaviour
         removals.Add(removal); sequence.Schedule(root.GetOwner()); removal.Deadline = Time.unscaledTime + 15f;
         ZPackage prepare = new(); prepare.Write(sequence.Token); prepare.Write(scan.Player); prepare.Write(root.m_uid); prepare.Write(members.Count);
         foreach (ZDO zdo in members) prepare.Write(zdo.m_uid);
-        // The sender hears of the check first, so an owner that answers at once (a hosting owner)
-        // cannot have its refusal overwritten by this notice.
         Tell(scan.Sender, "Checking the loaded bridge with its owner before dismantling…");
         registered.InvokeRoutedRPC(root.GetOwner(), BeginRemote, prepare);
     }

@@ -85,7 +85,7 @@ namespace DynamicBridges
         private void OnDestroy()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterPieces;
-            harmony?.UnpatchAll(harmony.Id);
+            harmony?.UnpatchSelf();
             EditorBranding.Release();
         }
 

@@ -17,7 +17,7 @@ namespace DynamicBridges
         // True once after the entry is checked; the entry is unchecked again.
         internal bool Consume()
         {
-            if (entry == null || !entry.Value) return false;
+            if (!entry.Value) return false;
             entry.Value = false;
             return true;
         }

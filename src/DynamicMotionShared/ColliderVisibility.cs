@@ -15,7 +15,6 @@ namespace DynamicMotionShared
         private readonly Dictionary<Collider, bool> colliders = new Dictionary<Collider, bool>();
         private readonly Dictionary<Renderer, bool> renderers = new Dictionary<Renderer, bool>();
         private bool travelling, hidden;
-        private ICollection<Collider> kept;
 
         internal ColliderVisibility(GameObject root) { this.root = root; }
 
@@ -31,7 +30,6 @@ namespace DynamicMotionShared
         internal void Travel(bool travelling, ICollection<Collider> keep)
         {
             this.travelling = travelling;
-            kept = keep;
             Maintain();
         }
 
@@ -50,7 +48,7 @@ namespace DynamicMotionShared
             HashSet<Collider> solids = travelling ? new HashSet<Collider>(Solids()) : null;
             foreach (Collider collider in root.GetComponentsInChildren<Collider>(true))
             {
-                bool off = hidden || solids != null && solids.Contains(collider) && (kept == null || !kept.Contains(collider));
+                bool off = hidden || solids != null && solids.Contains(collider);
                 if (!colliders.TryGetValue(collider, out bool original))
                 {
                     if (!off) continue;

@@ -121,8 +121,7 @@ namespace DynamicMotionShared
         private void OnRefused(long sender, ZDOID id, string message)
         {
             if (sender != ServerId) return;
-            if (Refused != null) Refused(id, message);
-            else Player.m_localPlayer?.Message(MessageHud.MessageType.Center, message);
+            Refused?.Invoke(id, message);
         }
 
         /// <summary>

@@ -10,17 +10,13 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public BepInPlugin(string guid, string name, string version) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string dependencyGuid) { DependencyGUID = dependencyGuid; }
+        public BepInDependency(string dependencyGuid) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -33,19 +29,16 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigDefinition
     {
-        public string Section { get; }
         public string Key { get; }
-        public ConfigDefinition(string section, string key) { Section = section; Key = key; }
+        public ConfigDefinition(string key) { Key = key; }
     }
 
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+            AcceptableValues = acceptableValues;
         }
     }
 
@@ -67,31 +60,23 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public object DefaultValue { get; }
-        protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription description, object defaultValue)
+        protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription description)
         {
-            Definition = definition; Description = description ?? new ConfigDescription(""); DefaultValue = defaultValue;
+            Definition = definition; Description = description ?? new ConfigDescription("");
         }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(definition, description, defaultValue) { value = Clamp(defaultValue); }
+            : base(definition, description) { value = Clamp(defaultValue); }
 
         // Values outside the description's acceptable range are clamped, as BepInEx does.
         public T Value
         {
             get => value;
-            set
-            {
-                T next = Clamp(value);
-                if (Equals(next, this.value)) return;
-                this.value = next;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-            }
+            set => this.value = Clamp(value);
         }
         private T Clamp(T raw) => Description.AcceptableValues is { } range ? (T)range.Clamp(raw) : raw;
     }
@@ -107,7 +92,7 @@ namespace BepInEx.Configuration
         {
             string id = section + "\n" + key;
             if (keys.TryGetValue(id, out ConfigDefinition known)) return (ConfigEntry<T>)entries[known];
-            ConfigDefinition definition = keys[id] = new ConfigDefinition(section, key);
+            ConfigDefinition definition = keys[id] = new ConfigDefinition(key);
             ConfigEntry<T> entry = new(definition, defaultValue, configDescription);
             entries[definition] = entry;
             return entry;

@@ -12,8 +12,6 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name;
-        public Vector3 m_pos;
-        public PinType m_type;
     }
 
     public static Minimap instance;
@@ -24,7 +22,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        PinData pin = new PinData { m_name = name, m_pos = pos, m_type = type };
+        PinData pin = new PinData { m_name = name };
         m_pins.Add(pin);
         return pin;
     }

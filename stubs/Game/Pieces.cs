@@ -31,8 +31,6 @@ public class HitData
 public class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public string m_description = "";
-    public string m_category = "";
     public bool m_canBeRemoved = true;
     private ZNetView m_nview;
 

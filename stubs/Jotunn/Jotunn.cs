@@ -49,13 +49,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 
@@ -68,14 +62,7 @@ namespace Jotunn.Configs
 
     public class RequirementConfig
     {
-        public string Item;
-        public int Amount;
-        public int AmountPerLevel;
-        public bool Recover;
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
-        {
-            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
-        }
+        public RequirementConfig(string item, int amount) { }
     }
 
     public class PieceConfig
@@ -84,8 +71,8 @@ namespace Jotunn.Configs
         public string Description { get; set; }
         public string PieceTable { get; set; } = PieceTables.Hammer;
         public string Category { get; set; }
-        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-        public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Append(requirement).ToArray();
+        // The stand-in host has no crafting costs.
+        public void AddRequirement(RequirementConfig requirement) { }
     }
 }
 
@@ -103,8 +90,6 @@ namespace Jotunn.Entities
             Piece = prefab ? prefab.GetComponent<Piece>() : null;
             if (!Piece) return;
             if (config.Name != null) Piece.m_name = config.Name;
-            if (config.Description != null) Piece.m_description = config.Description;
-            if (config.Category != null) Piece.m_category = config.Category;
         }
     }
 }

@@ -105,14 +105,12 @@ namespace UnityEngine
         private readonly Dictionary<int, object> values = new();
         private readonly HashSet<string> keywords = new();
         public Shader shader;
-        public int renderQueue = -1;
 
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             foreach (KeyValuePair<int, object> value in source.values) values[value.Key] = value.Value;
             keywords.UnionWith(source.keywords);
         }

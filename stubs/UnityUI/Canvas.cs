@@ -36,9 +36,7 @@ public static class RectTransformUtility
 public sealed class Sprite : Object
 {
     private Sprite() { }
-    public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
 }
 
 public static class ImageConversion
