@@ -458,7 +458,7 @@ namespace DynamicBridges
             // The serialized config is part of the signature. A change from another player or a
             // server correction therefore rebuilds the page, and fields that shape the layout
             // (type, retract mode, link count, walls) rebuild it when edited locally.
-            return page + "|" + (int)draft.Type + "|" + draft.RetractMode + "|" + bridge.BuildMode + "|" + bridge.Closed
+            return page + "|" + (int)draft.Type + "|" + draft.RetractMode + "|" + bridge.BuildMode + "|" + bridge.Closed + "|" + bridge.Moving + "|" + bridge.BridgeName
                 + "|" + bridge.LocalCanEdit + "|" + bridge.LocalIsCreator + "|" + bridge.Access
                 + "|" + (bridge.Members.Count > 0) + "|" + PlatformLimits.CanEdit + "|" + bridge.Config.SegmentCount + "|" + draft.Segments
                 + "|" + draft.EqualLinks + "|" + bridge.Config.Serialize() + "|" + draft.WallLeft + draft.WallRight;

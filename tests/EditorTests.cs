@@ -69,8 +69,9 @@ public class EditorTests : BridgeWorld
         name.ActivateInputField();
         name.text = "Moat";
         name.DeactivateInputField();
-        Host.Step();
+        Host.Step(2);
         Assert.Equal("Moat", bridge.BridgeName);
+        Assert.Contains(Panel.GetComponentsInChildren<Text>(), t => t.text == "Moat" && t.fontSize == 32);
         Assert.Contains(Panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith("0 / 400 pieces | 0 buttons linked | "));
 
         Click("Open bridge");
