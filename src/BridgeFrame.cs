@@ -54,7 +54,7 @@ namespace DynamicBridges
         private readonly List<Collider> collisionBoxes = new List<Collider>();
         private readonly List<BridgeAttachment> members = new List<BridgeAttachment>();
         private readonly HashSet<int> hiddenLinks = new HashSet<int>();
-        private GameObject anchorMarker, guide;
+        private GameObject anchorMarker, arrow, guide;
         private SegmentPose[] poses = new SegmentPose[0];
         private string configText, structureSignature, collisionSignature, viewSignature, deckSignature, posedConfig;
         private BridgeConfig config;
@@ -200,14 +200,15 @@ namespace DynamicBridges
         internal float YawOffset => Valid ? Zdo.GetFloat(KYawOffset) : 0f;
 
         /// <summary>
-        /// The yaw offset that turns the deck to run away from the local player.
+        /// The yaw offset that turns the deck to run away from the local player. With the anchor at the
+        /// far end the deck runs toward -z, so it is turned the other way round.
         /// </summary>
         internal float AwayYawOffset()
         {
             if (!Valid || !Player.m_localPlayer) return YawOffset;
             Vector3 away = deck.position - Player.m_localPlayer.transform.position;
             if (new Vector2(away.x, away.z).sqrMagnitude < 0.01f) away = Player.m_localPlayer.transform.forward;
-            float yaw = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;
+            float yaw = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg + (Config.Anchor == 2 ? 180f : 0f);
             return Mathf.DeltaAngle(0f, yaw - Zdo.GetFloat(KYaw0));
         }
 
@@ -375,6 +376,11 @@ namespace DynamicBridges
             if (anchorMarker) Object.DestroyImmediate(anchorMarker);
             anchorMarker = Box("DB_Anchor", deck, new Vector3(0f, 0.05f, 0f), new Vector3(0.3f, 0.1f, 0.3f), Quaternion.Euler(0f, 45f, 0f),
                 Tint(ref anchorMaterial, new Color(1f, 0.8f, 0.2f, 1f)), false);
+            // The arrow lies beside the anchor on the side the deck grows to: End B, or End A with
+            // the anchor at the far end.
+            if (arrow) Object.DestroyImmediate(arrow);
+            arrow = Box("DB_Arrow", deck, new Vector3(0f, 0.05f, c.Anchor == 2 ? -0.6f : 0.6f), new Vector3(0.1f, 0.1f, 0.6f), Quaternion.identity,
+                anchorMaterial, false);
             if (guide) Object.DestroyImmediate(guide);
             float widest = Enumerable.Range(0, count).Max(c.LinkWidth);
             guide = Box("DB_Guide", deck, new Vector3(0f, (c.AboveHeight - c.BelowDepth) * 0.5f, (c.ZStart + c.ZEnd) * 0.5f),
@@ -393,6 +399,7 @@ namespace DynamicBridges
             Transform visual = transform.Find(Core.VisualName);
             if (visual) visual.gameObject.SetActive(building);
             if (anchorMarker) anchorMarker.SetActive(building);
+            if (arrow) arrow.SetActive(building);
             if (guide) guide.SetActive(building);
             for (int i = 0; i < blueprints.Count; i++) if (blueprints[i]) blueprints[i].SetActive(building && !LinkHidden(i));
             foreach (BridgeAttachment member in members) if (member) member.SetHidden(LinkHidden(member.SegmentIndex));
@@ -550,7 +557,7 @@ namespace DynamicBridges
         private string CollisionText(bool moving)
         {
             string text = Config.CollisionSignature + "|" + ShowCollision + "|" + moving + "|" + BridgeLimits.GhostWhileMoving;
-            for (int i = 0; i < segments.Count; i++) text += "|" + Zdo.GetString(KSurface + i).Length;
+            for (int i = 0; i < segments.Count; i++) text += "|" + Zdo.GetString(KSurface + i);
             return text;
         }
 

@@ -117,6 +117,14 @@ public class EditorTests : BridgeWorld
         Assert.Equal(-90f, bridge.YawOffset);
         Assert.Equal(1f, bridge.PositionOffset.y, 3);
         Assert.Equal(Site.y + 1f, bridge.Deck.position.y, 3);
+
+        // With the anchor at End B the deck and the blueprint's arrow run toward End A, away from the player.
+        Click("Far end (End B)");
+        Run(0.3f);
+        Click("Point away from me");
+        Run(0.3f);
+        Assert.True(bridge.Deck.TransformPoint(new Vector3(0f, 0f, bridge.Config.ZStart)).z > bridge.Deck.position.z + 1f);
+        Assert.True(bridge.Deck.Find("DB_Arrow").position.z > bridge.Deck.position.z);
     }
 
     [Fact]
@@ -152,7 +160,18 @@ public class EditorTests : BridgeWorld
         Renderer[] boxes = bridge.Segment(0).Find("DB_Collision").GetComponentsInChildren<Renderer>();
         Assert.Equal(2, boxes.Length);
         Assert.All(boxes, b => Assert.True(b.enabled));
+
+        // Auto shows each new measurement of the build, also one of the same size elsewhere.
+        Click("Auto");
+        GameObject floor = PlaceOn(bridge, new Vector3(0f, 0f, 3f));
         Click("Measure from my build now");
+        Host.Remove(floor);
+        Run(0.3f);
+        floor = PlaceOn(bridge, new Vector3(0f, 0f, 4f));
+        Click("Measure from my build now");
+        Host.Step();
+        Bounds shown = Assert.Single(bridge.Segment(0).Find("DB_Collision").GetComponentsInChildren<Renderer>()).bounds;
+        Assert.True(Vector3.Distance(floor.GetComponentInChildren<Collider>().bounds.center, shown.center) < 1e-3f);
         BridgeFrame.ShowCollision = false;
     }
 
