@@ -72,11 +72,18 @@ namespace DynamicBridges
 
         private static Button Clickable(string text, Transform parent, Vector2 position, float width, float height, Color back, Color ink, UnityAction onClick)
         {
-            GameObject go = Block("Button", parent, position, width, height, back);
+            Button button = Plain("Button", parent, position, width, height, back, onClick);
+            Label(text, button.transform, Vector2.zero, width - 8f, height, 15, TextAnchor.MiddleCenter, ink).raycastTarget = false;
+            return button;
+        }
+
+        // A block that clicks, with no label yet.
+        private static Button Plain(string name, Transform parent, Vector2 position, float width, float height, Color back, UnityAction onClick)
+        {
+            GameObject go = Block(name, parent, position, width, height, back);
             Button button = go.AddComponent<Button>();
             button.targetGraphic = go.GetComponent<Image>();
             button.onClick.AddListener(onClick);
-            Label(text, go.transform, Vector2.zero, width - 8f, height, 15, TextAnchor.MiddleCenter, ink).raycastTarget = false;
             return button;
         }
 
@@ -84,14 +91,11 @@ namespace DynamicBridges
         internal static Button CleanChoiceTile(string title, string description, Transform parent, Vector2 position, float width, float height,
             UnityAction onClick, int descriptionSize)
         {
-            GameObject go = Block("ChoiceTile", parent, position, width, height, Face);
-            Button tile = go.AddComponent<Button>();
-            tile.targetGraphic = go.GetComponent<Image>();
-            tile.onClick.AddListener(onClick);
-            Text label = Label(title, go.transform, new Vector2(0f, height * 0.5f - 16f), width - 10f, 24f, 15, TextAnchor.MiddleCenter);
+            Button tile = Plain("ChoiceTile", parent, position, width, height, Face, onClick);
+            Text label = Label(title, tile.transform, new Vector2(0f, height * 0.5f - 16f), width - 10f, 24f, 15, TextAnchor.MiddleCenter);
             label.name = "Title";
             label.raycastTarget = false;
-            Label(description, go.transform, new Vector2(0f, -12f), width - 12f, height - 34f, descriptionSize, TextAnchor.UpperCenter,
+            Label(description, tile.transform, new Vector2(0f, -12f), width - 12f, height - 34f, descriptionSize, TextAnchor.UpperCenter,
                 GUIManager.Instance.ValheimBeige, false).raycastTarget = false;
             return tile;
         }
@@ -99,14 +103,11 @@ namespace DynamicBridges
         // A tab button with BorderTop/Bottom/Left/Right edges, an Accent bar and a Title text.
         internal static Button CleanTab(string title, Transform parent, Vector2 position, float width, float height, UnityAction onClick)
         {
-            GameObject go = Block("Tab", parent, position, width, height, Face);
-            Button tab = go.AddComponent<Button>();
-            tab.targetGraphic = go.GetComponent<Image>();
-            tab.onClick.AddListener(onClick);
-            Edges(go.transform, width, height, Edge, 1f);
-            Block("Accent", go.transform, new Vector2(0f, 2.5f - height * 0.5f), width - 2f, 3f, GUIManager.Instance.ValheimOrange)
+            Button tab = Plain("Tab", parent, position, width, height, Face, onClick);
+            Edges(tab.transform, width, height, Edge, 1f);
+            Block("Accent", tab.transform, new Vector2(0f, 2.5f - height * 0.5f), width - 2f, 3f, GUIManager.Instance.ValheimOrange)
                 .GetComponent<Image>().raycastTarget = false;
-            Text label = Label(title, go.transform, Vector2.zero, width - 8f, height, 15, TextAnchor.MiddleCenter);
+            Text label = Label(title, tab.transform, Vector2.zero, width - 8f, height, 15, TextAnchor.MiddleCenter);
             label.name = "Title";
             label.raycastTarget = false;
             return tab;

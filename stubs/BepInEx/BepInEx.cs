@@ -83,18 +83,16 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigFile
     {
-        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
-        private readonly Dictionary<string, ConfigDefinition> keys = new();
+        private readonly Dictionary<string, ConfigEntryBase> entries = new();
 
         public IEnumerable<ConfigEntryBase> Entries => entries.Values;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             string id = section + "\n" + key;
-            if (keys.TryGetValue(id, out ConfigDefinition known)) return (ConfigEntry<T>)entries[known];
-            ConfigDefinition definition = keys[id] = new ConfigDefinition(key);
-            ConfigEntry<T> entry = new(definition, defaultValue, configDescription);
-            entries[definition] = entry;
+            if (entries.TryGetValue(id, out ConfigEntryBase known)) return (ConfigEntry<T>)known;
+            ConfigEntry<T> entry = new(new ConfigDefinition(key), defaultValue, configDescription);
+            entries[id] = entry;
             return entry;
         }
     }
