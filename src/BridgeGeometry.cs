@@ -173,7 +173,8 @@ namespace DynamicBridges
             // With a drop, the first 30% of the move lowers the segments and the remaining 70%
             // slides them. The two eased phases clamp, so each holds its end value outside its own
             // window.
-            var dropPhase = c.Drop > 0.01f ? 0.3f : 0f;
+            var drop = Mathf.Max(0f, c.Drop);
+            var dropPhase = drop > 0.01f ? 0.3f : 0f;
             var dropProgress = dropPhase > 0f ? Ease(u / dropPhase, c.Ease) : 1f;
             var slideProgress = Ease(dropPhase > 0f ? (u - dropPhase) / (1f - dropPhase) : u, c.Ease);
             for (var step = 0; step < c.SegmentCount; step++)
@@ -183,7 +184,7 @@ namespace DynamicBridges
                 {
                     output[i] = new SegmentPose
                     {
-                        Position = new Vector3(0f, -step * c.Drop * dropProgress, -sign * Mathf.Abs(edge - chainZ) * c.RetractPercent * slideProgress),
+                        Position = new Vector3(0f, -step * drop * dropProgress, -sign * Mathf.Abs(edge - chainZ) * c.RetractPercent * slideProgress),
                         Rotation = Quaternion.identity
                     };
                 }

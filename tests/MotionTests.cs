@@ -57,6 +57,18 @@ public class MotionTests : BridgeWorld
     }
 
     [Fact]
+    public void AClosedTelescopeStaysLevelWhenItsDropIsNegative()
+    {
+        BridgeConfig telescope = BridgeConfig.Default;
+        telescope.RetractMode = 1;
+        telescope = telescope.WithType(BridgeType.Retractable);
+        telescope.Drop = -1f;
+        SegmentPose[] poses = new SegmentPose[telescope.SegmentCount];
+        BridgeGeometry.FillPoses(telescope, 0f, poses);
+        for (int i = 0; i < poses.Length; i++) Assert.Equal(BridgeGeometry.Pose(telescope, i, 0f).Position, poses[i].Position);
+    }
+
+    [Fact]
     public void ToggleReversesAMoveUnderWay()
     {
         BridgeFrame bridge = PlaceFrame(Site);
