@@ -169,7 +169,7 @@ namespace DynamicBridges
             var edge = sign > 0f ? c.ZStart : c.ZEnd;
             var chainZ = edge;
             var previousAngle = 0f;
-            var chain3 = SegmentPose.Identity;
+            var previousPose = SegmentPose.Identity;
             // With a drop, the first 30% of the move lowers the segments and the remaining 70%
             // slides them. The two eased phases clamp, so each holds its end value outside its own
             // window.
@@ -206,8 +206,8 @@ namespace DynamicBridges
                     var rotation = Lift(sign, angle);
                     // The pivot is carried through the previous segment's pose, so each link hangs
                     // off the end of the one before it.
-                    output[i] = new SegmentPose { Position = chain3.Apply(pivot) - (rotation * pivot), Rotation = rotation };
-                    chain3 = output[i];
+                    output[i] = new SegmentPose { Position = previousPose.Apply(pivot) - (rotation * pivot), Rotation = rotation };
+                    previousPose = output[i];
                     previousAngle = angle;
                 }
 
@@ -257,8 +257,8 @@ namespace DynamicBridges
                         var order = FromFixedEnd(c);
                         var rank = Array.IndexOf(order, index);
                         NearFar(c, order[0], out var fixedNear, out _);
-                        NearFar(c, index, out var near0, out _);
-                        slide = Mathf.Abs(near0 - fixedNear) * c.RetractPercent * slideProgress;
+                        NearFar(c, index, out var near, out _);
+                        slide = Mathf.Abs(near - fixedNear) * c.RetractPercent * slideProgress;
                         return new SegmentPose
                         {
                             Position = new Vector3(0f, -rank * drop * dropProgress, -sign * slide),

@@ -107,10 +107,10 @@ namespace DynamicBridges
         {
             try
             {
-                var hp = prefix == null ? null : new HarmonyMethod(typeof(BridgePatches), prefix);
-                var hq = postfix == null ? null : new HarmonyMethod(typeof(BridgePatches), postfix);
-                if (late && hq != null) hq.priority = Priority.Low;
-                harmony.Patch(method, prefix: hp, postfix: hq);
+                var prefixMethod = prefix == null ? null : new HarmonyMethod(typeof(BridgePatches), prefix);
+                var postfixMethod = postfix == null ? null : new HarmonyMethod(typeof(BridgePatches), postfix);
+                if (late && postfixMethod != null) postfixMethod.priority = Priority.Low;
+                harmony.Patch(method, prefix: prefixMethod, postfix: postfixMethod);
             }
             catch (Exception e)
             {
@@ -178,28 +178,28 @@ namespace DynamicBridges
                 if (!__instance) return;
                 var view = __instance.GetComponent<ZNetView>();
                 if (!view || !view.IsValid() || !view.IsOwner()) return;
-                var thisAlreadyFrame = __instance.GetComponent<BridgeFrame>();
-                var thisButton = __instance.GetComponent<BridgeButton>();
+                var frame = __instance.GetComponent<BridgeFrame>();
+                var button = __instance.GetComponent<BridgeButton>();
                 // Frames and buttons must not stay linked to a lift, so any lift link is cleared
                 // before anything else.
-                if (thisAlreadyFrame || thisButton) ReleaseFromLift(__instance.gameObject, view);
-                if (thisButton)
+                if (frame || button) ReleaseFromLift(__instance.gameObject, view);
+                if (button)
                 {
                     // A button placed with no bridge key tries to link to a nearby bridge and
                     // reports the result.
-                    if (thisButton.BridgeKey.Length == 0)
+                    if (button.BridgeKey.Length == 0)
                     {
-                        Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, thisButton.AutoLink());
+                        Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft, button.AutoLink());
                     }
 
                     return;
                 }
-                if (thisAlreadyFrame || BridgeAttachment.IsLinked(view)) return;
+                if (frame || BridgeAttachment.IsLinked(view)) return;
                 // A piece already tied to a lift is left alone rather than attached to a bridge as
                 // well.
                 if (view.GetZDO().GetString(LiftLinkKey, "").Length > 0) return;
-                if (BridgeRules.Evaluate(__instance.gameObject, out var bridge, out _, out var numberOfSegment) != PlacementVerdict.Attach) return;
-                if (bridge) BridgeAttachment.Attach(__instance.gameObject, bridge, numberOfSegment);
+                if (BridgeRules.Evaluate(__instance.gameObject, out var bridge, out _, out var segment) != PlacementVerdict.Attach) return;
+                if (bridge) BridgeAttachment.Attach(__instance.gameObject, bridge, segment);
             }
             catch (Exception e)
             {

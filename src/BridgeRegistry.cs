@@ -349,8 +349,8 @@ internal sealed class BridgeRegistry : MonoBehaviour
         try
         {
             token = package.ReadString(); phase = package.ReadInt(); long player = package.ReadLong();
-            long ownerToken = package.ReadLong(); ZDOID rootId = package.ReadZDOID(); ZDOID id = package.ReadZDOID();
-            if (!Guid.TryParseExact(token, "N", out _) || phase < 1 || player == 0 || ownerToken == 0) return;
+            long rootOwner = package.ReadLong(); ZDOID rootId = package.ReadZDOID(); ZDOID id = package.ReadZDOID();
+            if (!Guid.TryParseExact(token, "N", out _) || phase < 1 || player == 0 || rootOwner == 0) return;
             if (cancelledJobs.Contains(token)) return;
             ZDO rootZdo = ZDOMan.instance?.GetZDO(rootId), zdo = ZDOMan.instance?.GetZDO(id);
             ZNetView rootView = LoadedView(rootZdo), view = LoadedView(zdo);
@@ -358,7 +358,7 @@ internal sealed class BridgeRegistry : MonoBehaviour
             // Every part request rechecks that the root owner is the one the job was scheduled
             // with, that the frame is still dismantling, and that the saved ticket equals this
             // job's token; any mismatch refuses the part and stops the job.
-            if (!frame || !view || !view.IsOwner() || !view.IsValid() || rootZdo.GetOwner() != ownerToken || frame.Creator != player || frame.Moving || !frame.Dismantling || rootZdo.GetString("dpb_remove_ticket") != token)
+            if (!frame || !view || !view.IsOwner() || !view.IsValid() || rootZdo.GetOwner() != rootOwner || frame.Creator != player || frame.Moving || !frame.Dismantling || rootZdo.GetString("dpb_remove_ticket") != token)
             { Ack(token, phase, false, "A piece or its owner became unavailable. Remaining blocks were kept."); return; }
             // Removing the root is valid only once every member is gone; for any other piece, its
             // bridge key must still match the frame's key.

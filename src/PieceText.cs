@@ -16,10 +16,10 @@ namespace DynamicBridges
                 // Matched by type name and reflection so no TextMeshPro assembly reference is
                 // needed.
                 if (type.Name.IndexOf("TextMeshPro", StringComparison.Ordinal) < 0 && type.Name != "TMP_Text") continue;
-                PropertyInfo text_property = type.GetProperty("text");
-                if (text_property == null || !text_property.CanWrite) continue;
-                if ((string)text_property.GetValue(component, null) != text)
-                    text_property.SetValue(component, text, null);
+                PropertyInfo textProperty = type.GetProperty("text");
+                if (textProperty == null || !textProperty.CanWrite) continue;
+                if ((string)textProperty.GetValue(component, null) != text)
+                    textProperty.SetValue(component, text, null);
                 // Stops after the first writable text component, even when the value was already
                 // correct.
                 return;
