@@ -1017,9 +1017,8 @@ namespace DynamicBridges
         private void BuildMotion()
         {
             bool live = PoseEditable;
-            // Despite its name, "moving" here means speed settings can be edited: the player can
-            // edit and the bridge is stopped.
-            bool moving = bridge.LocalCanEdit && !bridge.Moving;
+            // Speed settings can be edited while the player can edit and the bridge is stopped.
+            bool speedEditable = bridge.LocalCanEdit && !bridge.Moving;
             if (!live && bridge.LocalCanEdit)
             {
                 GameObject heading = Row(40f);
@@ -1074,11 +1073,11 @@ namespace DynamicBridges
             Heading("Speed");
             bool rotational = draft.Rotational;
             if (rotational)
-                FloatRow("Turn speed (°/s)", () => draft.AngularSpeed, v => { draft.AngularSpeed = v; pendingConfig = true; }, 1f, BridgeLimits.MaxAngularSpeed.Value, 30f, 0.5f, moving, "0.0");
+                FloatRow("Turn speed (°/s)", () => draft.AngularSpeed, v => { draft.AngularSpeed = v; pendingConfig = true; }, 1f, BridgeLimits.MaxAngularSpeed.Value, 30f, 0.5f, speedEditable, "0.0");
             else
-                FloatRow("Speed (m/s)", () => draft.LinearSpeed, v => { draft.LinearSpeed = v; pendingConfig = true; }, 0.1f, BridgeLimits.MaxLinearSpeed.Value, 2f, 0.05f, moving, "0.00");
-            FloatRow("Smooth start and stop (%)", () => draft.Ease * 100f, v => { draft.Ease = v / 100f; pendingConfig = true; }, 0f, 100f, 60f, 1f, moving, "0");
-            FloatRow("Close itself after (s, 0 = off)", () => draft.AutoClose, v => { draft.AutoClose = v; pendingConfig = true; }, 0f, 600f, 0f, 0.5f, moving, "0.0");
+                FloatRow("Speed (m/s)", () => draft.LinearSpeed, v => { draft.LinearSpeed = v; pendingConfig = true; }, 0.1f, BridgeLimits.MaxLinearSpeed.Value, 2f, 0.05f, speedEditable, "0.00");
+            FloatRow("Smooth start and stop (%)", () => draft.Ease * 100f, v => { draft.Ease = v / 100f; pendingConfig = true; }, 0f, 100f, 60f, 1f, speedEditable, "0");
+            FloatRow("Close itself after (s, 0 = off)", () => draft.AutoClose, v => { draft.AutoClose = v; pendingConfig = true; }, 0f, 600f, 0f, 0.5f, speedEditable, "0.0");
             Text trip = UiFactory.Label("", Row(26f).transform, Vector2.zero, 790f, 24f, 14, TextAnchor.MiddleLeft, Amber, false);
             refreshers.Add(() => { if (trip) trip.text = "A full trip takes " + BridgeGeometry.Duration(draft.Clamped()).ToString("0.0")
                 + " s. The server allows up to " + (rotational ? BridgeLimits.MaxAngularSpeed.Value.ToString("0") + " °/s." : BridgeLimits.MaxLinearSpeed.Value.ToString("0.#") + " m/s."); });
@@ -1119,7 +1118,7 @@ namespace DynamicBridges
 
         private void BuildCollision()
         {
-            bool moving = bridge.LocalCanEdit && !bridge.Moving;
+            bool collisionEditable = bridge.LocalCanEdit && !bridge.Moving;
             Heading("Collision while the bridge moves");
             Help("Simplified collision replaces decorative solids with a floor and side-wall boxes on each link during a trip. Auto saves a separate measurement for each link; Manual uses the dimensions below. Doors and containers keep their original interaction geometry. Triggers remain active. All original solids return when stopped. These boxes approximate the build and may fill openings; roofs and interior beams are omitted. Missing or unsupported Auto measurements keep full collision.", 104f);
             Toggle show = UiFactory.CleanToggle("Show the collision boxes on the bridge (your screen only)", Row(42f).transform,
@@ -1127,7 +1126,7 @@ namespace DynamicBridges
             refreshers.Add(() => { if (show) show.SetIsOnWithoutNotify(BridgeFrame.ShowCollision); });
 
             ChoiceRow("Sizing", new[] { "Auto", "Manual" }, () => draft.CollisionAuto ? 0 : 1,
-                v => { draft.CollisionAuto = v == 0; pendingConfig = true; }, moving);
+                v => { draft.CollisionAuto = v == 0; pendingConfig = true; }, collisionEditable);
             GameObject measureRow = Row(42f);
             Button measure = UiFactory.CleanButton("Measure from my build now", measureRow.transform, new Vector2(-150f, 0f), 300f, 36f,
                 () => bridge.Send("measure"));
@@ -1140,21 +1139,21 @@ namespace DynamicBridges
             Heading("Floor");
             // Every manual collision value switches sizing to Manual, so a later Auto measurement
             // does not replace it.
-            FloatRow("Floor top above the deck (m)", () => draft.FloorTop, v => { draft.FloorTop = v; Manual(); }, 0f, 1f, 0f, 0.05f, moving, "0.00");
-            FloatRow("Floor depth below the deck (m)", () => draft.FloorDepth, v => { draft.FloorDepth = v; Manual(); }, 0.05f, 2f, 0.3f, 0.05f, moving, "0.00");
-            FloatRow("Floor overhang past the edges (m)", () => draft.FloorOverhang, v => { draft.FloorOverhang = v; Manual(); }, 0f, 3f, 0f, 0.05f, moving, "0.00");
+            FloatRow("Floor top above the deck (m)", () => draft.FloorTop, v => { draft.FloorTop = v; Manual(); }, 0f, 1f, 0f, 0.05f, collisionEditable, "0.00");
+            FloatRow("Floor depth below the deck (m)", () => draft.FloorDepth, v => { draft.FloorDepth = v; Manual(); }, 0.05f, 2f, 0.3f, 0.05f, collisionEditable, "0.00");
+            FloatRow("Floor overhang past the edges (m)", () => draft.FloorOverhang, v => { draft.FloorOverhang = v; Manual(); }, 0f, 3f, 0f, 0.05f, collisionEditable, "0.00");
 
             rowY += 8f;
             Heading("Side walls");
             GameObject sideRow = Row(34f);
             Toggle left = UiFactory.CleanToggle("Left wall", sideRow.transform, new Vector2(-200f, 0f), 380f, draft.WallLeft, v => { draft.WallLeft = v; Manual(); });
             Toggle right = UiFactory.CleanToggle("Right wall", sideRow.transform, new Vector2(200f, 0f), 380f, draft.WallRight, v => { draft.WallRight = v; Manual(); });
-            left.interactable = right.interactable = moving;
+            left.interactable = right.interactable = collisionEditable;
             bool walls = draft.WallLeft || draft.WallRight;
             // Wall sliders are enabled only when at least one wall is on.
-            FloatRow("Wall height above the deck (m)", () => draft.WallHeight, v => { draft.WallHeight = v; Manual(); }, 0.5f, 40f, 2.5f, 0.05f, moving && walls, "0.00");
-            FloatRow("Wall thickness (m)", () => draft.WallThickness, v => { draft.WallThickness = v; Manual(); }, 0.1f, 2f, 0.3f, 0.05f, moving && walls, "0.00");
-            FloatRow("Wall inset from the edge (m)", () => draft.WallInset, v => { draft.WallInset = v; Manual(); }, -2f, 2f, 0f, 0.05f, moving && walls, "0.00");
+            FloatRow("Wall height above the deck (m)", () => draft.WallHeight, v => { draft.WallHeight = v; Manual(); }, 0.5f, 40f, 2.5f, 0.05f, collisionEditable && walls, "0.00");
+            FloatRow("Wall thickness (m)", () => draft.WallThickness, v => { draft.WallThickness = v; Manual(); }, 0.1f, 2f, 0.3f, 0.05f, collisionEditable && walls, "0.00");
+            FloatRow("Wall inset from the edge (m)", () => draft.WallInset, v => { draft.WallInset = v; Manual(); }, -2f, 2f, 0f, 0.05f, collisionEditable && walls, "0.00");
             Help("Left and right are as seen from End A (the anchor) looking along the bridge. A negative inset puts the wall outside the deck edge, for walls built on an overhang. Changing any value switches sizing to Manual so a later Auto measure doesn't overwrite it.", 48f);
         }
 
@@ -1178,9 +1177,8 @@ namespace DynamicBridges
             ghost.interactable = host;
             refreshers.Add(() => { if (ghost) ghost.SetIsOnWithoutNotify(BridgeLimits.GhostWhileMoving); });
             Help("Fewer moving collider shapes may reduce physics costs on large builds. Rendering, attached-piece updates, passengers and networking still have costs. Use the COLLISION outlines and test before enabling it on a complex bridge.", 48f);
-            foreach (PlatformLimits.Limit limit in BridgeLimits.All)
+            foreach (PlatformLimits.Limit entry in BridgeLimits.All)
             {
-                PlatformLimits.Limit entry = limit;
                 GameObject row = Row(40f);
                 UiFactory.Label(entry.Title + (entry.Unit.Length > 0 ? " (" + entry.Unit + ")" : ""), row.transform, new Vector2(-250f, 0f), 330f, 34f);
                 InputField input = UiFactory.InputField(row.transform, new Vector2(60f, 0f), 140f, entry.Min + "-" + entry.Max,
@@ -1226,7 +1224,6 @@ namespace DynamicBridges
             // from the world origin.
             foreach (BridgeRegistry.Entry entry in BridgeRegistry.Entries.OrderBy(e => Vector3.Distance(e.Position, me)))
             {
-                BridgeRegistry.Entry selected = entry;
                 GameObject row = Row(112f);
                 UiFactory.Block("EntryBack", row.transform, Vector2.zero, 800f, 108f,
                     new Color(0.07f, 0.075f, 0.085f, 0.8f)).GetComponent<Image>().raycastTarget = false;
@@ -1238,10 +1235,10 @@ namespace DynamicBridges
                     + ", Z " + entry.Position.z.ToString("0") + " | " + (entry.Loaded ? "loaded" : "not loaded"), row.transform,
                     new Vector2(-110f, -24f), 550f, 24f, 13, TextAnchor.MiddleLeft, GUIManager.Instance.ValheimBeige, false).raycastTarget = false;
                 UiFactory.CleanButton("Show on map", row.transform, new Vector2(290f, 32f), 170f, 28f,
-                    () => { BridgeRegistry.Mark(selected); Close(); Minimap.instance?.SetMapMode(Minimap.MapMode.Large); });
+                    () => { BridgeRegistry.Mark(entry); Close(); Minimap.instance?.SetMapMode(Minimap.MapMode.Large); });
                 Button open = UiFactory.CleanButton("Open editor", row.transform, new Vector2(290f, 0f), 170f, 28f, () =>
                 {
-                    BridgeFrame found = BridgeFrame.Find(selected.Key);
+                    BridgeFrame found = BridgeFrame.Find(entry.Key);
                     if (!found || !found.Valid) { status.text = "That bridge isn't loaded. Go closer, then refresh."; return; }
                     // Edits to the previous bridge are forced out before the editor retargets,
                     // because FlushPending sends to whatever bridge is current.
@@ -1254,7 +1251,7 @@ namespace DynamicBridges
                 // when absent.
                 open.interactable = BridgeFrame.Find(entry.Key);
                 UiFactory.CleanButton("Delete bridge…", row.transform, new Vector2(290f, -32f), 170f, 28f,
-                    () => ConfirmDismantle(selected)).interactable = entry.Ready;
+                    () => ConfirmDismantle(entry)).interactable = entry.Ready;
             }
             // An empty list shows either the search in progress or a prompt to refresh.
             if (BridgeRegistry.Entries.Count == 0)
@@ -1428,7 +1425,7 @@ namespace DynamicBridges
             // Each row consumes its height plus an 8-pixel gap. rowY counts down from the top of
             // the content, so the row's centre sits at -(rowY + height/2). For example, starting
             // from rowY 12, a 40-high row is centred at -32 and leaves rowY at 60.
-            float denominator = height + 8f;
+            float step = height + 8f;
             float centreY = rowY + height * 0.5f;
             GameObject row = UiFactory.Empty("Row", content, new Vector2(0f, -centreY), 820f, height);
             RectTransform rect = row.GetComponent<RectTransform>();
@@ -1436,7 +1433,7 @@ namespace DynamicBridges
             // the content, whatever its final height.
             rect.anchorMin = rect.anchorMax = new Vector2(.5f, 1f);
             rect.anchoredPosition = new Vector2(0f, -centreY);
-            rowY += denominator;
+            rowY += step;
             return row;
         }
 
