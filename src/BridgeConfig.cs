@@ -206,7 +206,7 @@ namespace DynamicBridges
             StringBuilder b = new StringBuilder();
             b.Append("t=").Append((int)Type).Append(";n=").Append(Segments).Append(";eq=").Append(EqualLinks ? 1 : 0)
              .Append(";l=").Append(F(Length)).Append(";w=").Append(F(Width));
-            // Custom lists are written only when EqualLinks is set. Otherwise the reader rebuilds
+            // Custom lists are written only when EqualLinks is off. Otherwise the reader rebuilds
             // the links from the length, width and count.
             if (!EqualLinks)
                 b.Append(";ll=").Append(List(LinkLengths)).Append(";lw=").Append(List(LinkWidths));
