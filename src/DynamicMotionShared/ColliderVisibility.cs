@@ -45,6 +45,8 @@ namespace DynamicMotionShared
         /// </summary>
         internal void Maintain()
         {
+            // Nothing is switched and nothing is to be given back.
+            if (!hidden && !travelling && colliders.Count == 0 && renderers.Count == 0) return;
             HashSet<Collider> solids = travelling ? new HashSet<Collider>(Solids()) : null;
             foreach (Collider collider in root.GetComponentsInChildren<Collider>(true))
             {

@@ -49,7 +49,6 @@ namespace DynamicMotionShared
 
         private static void AddAssemblies(List<ZDO> currentNearObjects)
         {
-            HashSet<ZDO> near = new HashSet<ZDO>(currentNearObjects);
             HashSet<string> keys = new HashSet<string>();
             foreach (ZDO zdo in currentNearObjects)
             {
@@ -57,6 +56,7 @@ namespace DynamicMotionShared
                 if (key.Length > 0) keys.Add(key);
             }
             if (keys.Count == 0) return;
+            HashSet<ZDO> near = new HashSet<ZDO>(currentNearObjects);
             Index();
             foreach (string key in keys)
                 if (assemblies.TryGetValue(key, out List<ZDO> parts))
