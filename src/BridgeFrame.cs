@@ -252,10 +252,10 @@ namespace DynamicBridges
             wasBuilding = building;
             string view = building + "|" + string.Join(",", hiddenLinks.OrderBy(i => i));
             if (view != viewSignature) ApplyView(view, building);
-            bool moving = Moving;
+            float progress = Progress;
+            bool moving = progress != Target;
             string collision = CollisionText(moving);
             if (collision != collisionSignature) BuildCollision(c, moving, collision);
-            float progress = Progress;
             if (configText != posedConfig) appliedProgress = float.NaN;
             if (progress != appliedProgress && (!moving || FullRate() || Time.time >= nextSlowPose))
             {
